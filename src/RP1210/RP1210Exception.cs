@@ -1,0 +1,56 @@
+using System;
+using System.Security.Permissions;
+using System.Text;
+
+namespace VDAValidationTool.RP1210
+{
+    /// <summary>
+    /// Carries an RP1210Err code in j2534ErrorCode and, when one was supplied, the driver's message
+    /// in lastErrorString.
+    /// </summary>
+    class RP1210Exception : Exception
+    {
+        public string lastErrorString = "";
+        public RP1210Err j2534ErrorCode;
+
+        public RP1210Exception()
+        {
+        }
+
+        public RP1210Exception(RP1210Err code)
+        {
+            j2534ErrorCode = code;
+        }
+
+        public RP1210Exception(RP1210Err code, StringBuilder lastError)
+        {
+            j2534ErrorCode = code;
+            lastErrorString = lastError.ToString();
+        }
+
+        public RP1210Exception(string message, RP1210Err code) : base(message)
+        {
+            j2534ErrorCode = code;
+        }
+
+        public RP1210Exception(string message, Exception inner, RP1210Err code) : base(message, inner)
+        {
+            j2534ErrorCode = code;
+        }
+
+        public override string ToString()
+        {
+            return base.ToString();
+        }
+
+        /// <summary>
+        /// TargetSite is set only once the exception has been thrown, so call this on a caught
+        /// instance.
+        /// </summary>
+        public string SimpleDescription()
+        {
+            return TargetSite.Name + " " + j2534ErrorCode.ToString();
+        }
+    }
+
+}
