@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Diagnostics;
 using VDAValidationTool.RP1210;
-using VDAValidationTool.Models;
 using VDAValidationTool.ViewModels;
 
 namespace VDAValidationTool

@@ -35,7 +35,7 @@ namespace VDAValidationTool
         /// </summary>
         private void UpdateSource()
         {
-            Uri source = App.Skin == SkinType.ElroLio ? ElroLioSource : RallaTroSource;
+            Uri source = App.Skin == Skin.ElroLio ? ElroLioSource : RallaTroSource;
             if (source != null && Source != source)
             {
                 Source = source;

@@ -10,9 +10,7 @@ using VDAValidationTool.RP1210;
 using System.Threading;
 using System.Windows.Media.Imaging;
 using VDAValidationTool.Test_Control;
-using VDAValidationTool.VDA_Test_Classes;
 using System.Windows;
-using VDAValidationTool.UI_Windows_Control.ResultPopups;
 
 using System.Diagnostics;
 
