@@ -82,5 +82,16 @@ namespace VDAValidationTool.Properties {
                 this["RP1210BaudEntry"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string UpdateCheckUrl {
+            get {
+                return ((string)(this["UpdateCheckUrl"]));
+            }
+            set {
+                this["UpdateCheckUrl"] = value;
+            }
+        }
     }
 }
