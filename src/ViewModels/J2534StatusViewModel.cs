@@ -1364,6 +1364,8 @@ namespace VDAValidationTool.ViewModels
             if (resultDetailsWindow != null)
             {
                 resultDetailsWindow.Owner = Application.Current.MainWindow;
+                // The popup shows this run's verdict, links, details and log.
+                resultDetailsWindow.DataContext = this;
                 // ShowDialog blocks until the popup closes, so the summary button appears only
                 // after that. Creating a Window needs an STA thread, so call this from the UI
                 // thread.

@@ -1090,6 +1090,8 @@ namespace VDAValidationTool.ViewModels
             if (resultsWin != null)
                 {
                 resultsWin.Owner = Application.Current.MainWindow;
+                // The popup shows this run's verdict, links, details and log.
+                resultsWin.DataContext = this;
                 // ShowDialog blocks until the popup closes, so the summary button appears
                 // afterwards.
                 resultsWin.ShowDialog();
