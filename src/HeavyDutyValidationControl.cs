@@ -83,23 +83,13 @@ namespace VDAValidationTool
 
         void RunDiscoveryTest()
         {
-            // The scan runs to completion before the popup is built.
+            // The scan runs in the background and adds a row for each protocol, channel and baud it
+            // tries, so the popup fills in while it runs; the rows of an earlier scan go first.
+            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Clear();
             RP1210StatusViewModel.GetViewModel().RP1210RunAutoScan();
 
             // Open results popup
             AutoScanResultsPopup popup = new AutoScanResultsPopup();
-
-            // These rows are a fixed list of protocol, channel and baud combinations, each with a
-            // blank fourth column.
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("J1708", "1", "9600", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("CAN", "1", "250k", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("CAN", "1", "500k", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("CAN", "2", "250k", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("CAN", "2", "500k", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("J1850VPW", "1", "10400", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("J1850PWM", "1", "41666", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("ISO9141", "1", "10400", " "));
-            RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add(new AutoScanResultsRow("ISO14230", "1", "10400", " "));
 
             // Owning the dialog to the main window keeps it modal over that window. ShowDialog
             // blocks until it closes.

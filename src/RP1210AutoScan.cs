@@ -39,12 +39,13 @@ namespace VDAValidationTool
 
         private void RP1210AutoScan_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            viewModel.AppendNetworkMsgs(e.UserState.ToString());
             try
             {
                 switch (e.ProgressPercentage)
                 {
+                    // The result of one combination goes to the results popup's rows.
                     case updateAddRow:
+                        RP1210AutoScanResultsViewModel.GetViewModel().Rows.Add((AutoScanResultsRow)e.UserState);
                         break;
 
                     // Every code other than updateAddRow starts a new connection. This runs on the
@@ -52,6 +53,7 @@ namespace VDAValidationTool
                     // reporting.
                     default:
                         {
+                            viewModel.AppendNetworkMsgs(e.UserState.ToString());
                             viewModel.RP1210Disconnect();
                             viewModel.ConnectAndCheckForComms(useBaud, showDeviceInfo);
                             // Device details appear only for the first connection of the scan.
@@ -126,9 +128,12 @@ namespace VDAValidationTool
                                 }
                                 viewModel.updateLongOp_AutoScan = false;
 
+                                bool vehicleConnected = viewModel.IsVehicleConnected();
+                                ReportProgress(updateAddRow, new AutoScanResultsRow(protocolToScan, channel.ToString(), findBaud, vehicleConnected ? "Vehicle found" : "No vehicle"));
+
                                 // Leaves only the baud loop, so later channels and protocols are
                                 // still scanned.
-                                if (viewModel.IsVehicleConnected() == true)
+                                if (vehicleConnected == true)
                                     break;
                             }
                         }
