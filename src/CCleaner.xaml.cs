@@ -6,7 +6,8 @@ using VDAValidationTool.ViewModels;
 namespace VDAValidationTool
 {
     /// <summary>
-    /// The main window: the system information, the RP1210 check and its vendor debug settings.
+    /// The main window: the system information, the RP1210 check, the J2534 check and the
+    /// RP1210 vendor debug settings.
     /// </summary>
     public partial class CCleaner : Window
     {

@@ -26,9 +26,6 @@ namespace J2534
         private delegate int DelegatePassThruOpen(IntPtr pName, out UInt32 pDeviceID);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate int DelegatePassThruClose(UInt32 DeviceID);
-
-        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int DelegatePassThruConnect(UInt32 DeviceID, UInt32 ProtocolID, UInt32 Flags, UInt32 BaudRate, out UInt32 pChannelID);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -53,7 +50,6 @@ namespace J2534
         private delegate int DelegatePassThruIoctl(UInt32 ChannelID, UInt32 IoctlID, IntPtr pInput, IntPtr pOutput);
 
         private DelegatePassThruOpen delPassThruOpen;
-        private DelegatePassThruClose delPassThruClose;
         private DelegatePassThruConnect delPassThruConnect;
         private DelegatePassThruDisconnect delPassThruDisconnect;
         private DelegatePassThruReadMsgs delPassThruReadMsgs;
@@ -74,7 +70,6 @@ namespace J2534
                 throw new J2534Exception(J2534Err.ERR_FAILED, "LoadLibrary failed - " + dllPath);
 
             delPassThruOpen = Bind<DelegatePassThruOpen>("PassThruOpen");
-            delPassThruClose = Bind<DelegatePassThruClose>("PassThruClose");
             delPassThruConnect = Bind<DelegatePassThruConnect>("PassThruConnect");
             delPassThruDisconnect = Bind<DelegatePassThruDisconnect>("PassThruDisconnect");
             delPassThruReadMsgs = Bind<DelegatePassThruReadMsgs>("PassThruReadMsgs");
@@ -120,11 +115,6 @@ namespace J2534
         public void PassThruOpen(out UInt32 deviceId)
         {
             Check(delPassThruOpen(IntPtr.Zero, out deviceId));
-        }
-
-        public void PassThruClose(UInt32 deviceId)
-        {
-            Check(delPassThruClose(deviceId));
         }
 
         public void PassThruConnect(UInt32 deviceId, ProtocolId protocolId, UInt32 flags, UInt32 baud, out UInt32 channelId)

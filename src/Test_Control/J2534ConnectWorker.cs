@@ -29,7 +29,7 @@ namespace VDAValidationTool.Test_Control
         private uint m_connectID = InvalidConnectionId; // here is where we store the connection ID we get when we open the device
         private string m_error = String.Empty;   // parsed J2534 Error code if we fail
 
-        public J2534ConnectWorker(IJ2534ConnectDone owner, string vendor, uint deviceID, J2534.ProtocolId protocol)
+        public J2534ConnectWorker(IJ2534ConnectDone owner, string vendor, uint deviceID, J2534.ProtocolId protocol, uint baud)
         {
             //Save the owner so we can notify them when we're finished
             m_Owner = owner;
@@ -37,6 +37,7 @@ namespace VDAValidationTool.Test_Control
             m_Vendor = vendor;
             m_DeviceID = deviceID;
             m_ProtocolId = protocol;
+            m_baud = baud;
 
             // Handlers are attached before RunWorkerAsync so that completion cannot be missed.
             WorkerSupportsCancellation = true;
@@ -63,8 +64,8 @@ namespace VDAValidationTool.Test_Control
         }
 
         /// <summary>
-        /// All exceptions are caught so that completion always reports through m_error. Flags and
-        /// baud stay 0 because nothing sets them.
+        /// All exceptions are caught so that completion always reports through m_error. Flags stay
+        /// 0 because nothing sets them.
         /// </summary>
         private void J2534Connect_DoWork(object sender, DoWorkEventArgs e)
         {

@@ -1033,9 +1033,9 @@ namespace VDAValidationTool.ViewModels
         }
 
         /// <summary>
-        /// Any nonzero id, including the 65535 reset value, causes a disconnect before the new
-        /// value is stored, even if the value is unchanged. The same applies to J2534Baud and
-        /// J2534Channel.
+        /// Any nonzero id, including the 65535 reset value, calls J2534Disconnect before the new
+        /// value is stored, even if the value is unchanged; only a real connection is closed. The
+        /// same applies to J2534Baud and J2534Channel.
         /// </summary>
         public ProtocolId J2534ProtocolID
         {
@@ -1164,14 +1164,15 @@ namespace VDAValidationTool.ViewModels
             AppendNetworkMsgs("\nConnecting (" + protocolConnectionString + ")");
 
             // The connection string above is only logged and stored in PCToVDADetails. The worker
-            // receives the vendor, device id and protocol id.
-            connectWorker = new J2534ConnectWorker(this, J2534Vendor, J2534DeviceID, J2534ProtocolID);
+            // receives the vendor, device id, protocol id and baud.
+            connectWorker = new J2534ConnectWorker(this, J2534Vendor, J2534DeviceID, J2534ProtocolID, Convert.ToUInt32(J2534Baud));
 
             PCToVDADetails = safeDetails;
         }
 
         /// <summary>
-        /// The id goes back to 65535 only after PassThruDisconnect returns. If it throws a
+        /// Calls PassThruDisconnect only for a real connection, not for the 65535 marker. The id
+        /// goes back to 65535 only after PassThruDisconnect returns. If it throws a
         /// J2534Exception, the id and the vehicle indicators stay unchanged.
         /// </summary>
         public void J2534Disconnect()
@@ -1179,7 +1180,7 @@ namespace VDAValidationTool.ViewModels
             try
             {
                 uint clientConnectionID = J2534ClientConnectionID;
-                if (clientConnectionID >= 0)
+                if (clientConnectionID != 65535u)
                 {
                     J2534Api j2534 = new J2534Api(J2534Vendor + ".dll");
 

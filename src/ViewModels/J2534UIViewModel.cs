@@ -190,15 +190,74 @@ namespace VDAValidationTool.ViewModels
         #endregion Properties
 
         #region Methods
+        /// <summary>
+        /// The J2534 baud rates of the chosen protocol, the usual OBD rate first.
+        /// </summary>
         public void InitBaudEntries()
         {
+            string firstEntry = "";
+            IList<string> baudRates = new List<string>();
+            switch ((ProtocolId)ProtocolEntryID)
+            {
+                case ProtocolId.J1850VPW:
+                    baudRates = new List<string> { "10400", "41600" };
+                    break;
+                case ProtocolId.J1850PWM:
+                    baudRates = new List<string> { "41600", "83300" };
+                    break;
+                case ProtocolId.ISO9141:
+                case ProtocolId.ISO14230:
+                    baudRates = new List<string> { "10400" };
+                    break;
+                case ProtocolId.CAN:
+                case ProtocolId.ISO15765:
+                    baudRates = new List<string> { "500000", "250000", "125000" };
+                    break;
+                case ProtocolId.SCI_A_ENGINE:
+                case ProtocolId.SCI_A_TRANS:
+                case ProtocolId.SCI_B_ENGINE:
+                case ProtocolId.SCI_B_TRANS:
+                    baudRates = new List<string> { "7812", "62500" };
+                    break;
+            }
+            if (baudRates.Count > 0)
+            {
+                firstEntry = baudRates[0];
+            }
+            BaudEntries = new CollectionView(baudRates);
+            BaudEntry = firstEntry;
         }
+        /// <summary>
+        /// A J2534 04.04 interface connects each protocol on one channel.
+        /// </summary>
         public void InitChannelEntries()
         {
+            string firstEntry = "1";
+            ChannelEntries = new CollectionView(new List<string> { firstEntry });
+            ChannelEntry = firstEntry;
         }
+        /// <summary>
+        /// Lists the protocols that the chosen interface supports as "ID - NAME", the ID being the
+        /// ProtocolId value, and selects the first.
+        /// </summary>
         public void InitProtocolEntries()
         {
             string firstEntry = "";
+            IList<string> protocols = new List<string>();
+            J2534Dll dll = J2534InstalledDlls.FindByName(DeviceEntry);
+            if (dll != null)
+            {
+                foreach (ProtocolId protocol in dll.SupportedProtocols)
+                {
+                    string tempValue = (uint)protocol + " - " + protocol;
+                    protocols.Add(tempValue);
+                    if (firstEntry == "")
+                    {
+                        firstEntry = tempValue;
+                    }
+                }
+            }
+            ProtocolEntries = new CollectionView(protocols);
             ProtocolEntry = firstEntry;
         }
         /// <summary>
