@@ -13,12 +13,6 @@ namespace J2534
     {
         private readonly J2534Dll _dll;
 
-        /// <summary>
-        /// Which unit this stands for, as the interface numbers them from 1; listing the names
-        /// does not use it.
-        /// </summary>
-        private readonly int _deviceNumber;
-
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         private struct SDEVICE
         {
@@ -38,10 +32,13 @@ namespace J2534
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int DelegatePassThruGetNextDevice(out SDEVICE psDevice);
 
+        /// <summary>
+        /// deviceNumber is which unit this stands for, as the interface numbers them from 1;
+        /// listing the attached units' names does not depend on it.
+        /// </summary>
         public J2534Device(J2534Dll dll, int deviceNumber)
         {
             _dll = dll;
-            _deviceNumber = deviceNumber;
         }
 
         /// <summary>
