@@ -86,15 +86,18 @@ namespace VDAValidationTool
                 UseShellExecute = false
             };
 
-            Process process = new Process();
-            process.StartInfo = processInfo;
-            process.Start();
-            // Reading stdout fully before stderr. Many Java runtimes print the version to stderr,
-            // so stderr is read when stdout is empty.
-            acquiredCommand = process.StandardOutput.ReadToEnd();
-            if (acquiredCommand == "")
+            using (Process process = new Process())
             {
-                acquiredCommand = process.StandardError.ReadToEnd();
+                process.StartInfo = processInfo;
+                process.Start();
+                // Reading stdout fully before stderr. Many Java runtimes print the version to stderr,
+                // so stderr is read when stdout is empty.
+                acquiredCommand = process.StandardOutput.ReadToEnd();
+                if (acquiredCommand == "")
+                {
+                    acquiredCommand = process.StandardError.ReadToEnd();
+                }
+                process.WaitForExit();
             }
             return "Java Runtime\n" + acquiredCommand;
         }
@@ -106,13 +109,14 @@ namespace VDAValidationTool
         {
             string result = string.Empty;
             // An empty machine name opens the local machine's registry.
-            using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+            using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, ""))
+            using (RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
             {
                 foreach(string versionKeyName in ndpKey.GetSubKeyNames())
                 {
                     if (versionKeyName.StartsWith("v"))
+                    using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))
                     {
-                        RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
                         // The cast assumes Version is stored as a string value when present.
                         string version = (string)versionKey.GetValue("Version", "");
                         string servicePack = versionKey.GetValue("SP", "").ToString();
@@ -128,8 +132,8 @@ namespace VDAValidationTool
                         if (version == "")
                         {
                             foreach (string subKeyName in versionKey.GetSubKeyNames())
+                            using (RegistryKey subKey = versionKey.OpenSubKey(subKeyName))
                             {
-                                RegistryKey subKey = versionKey.OpenSubKey(subKeyName);
                                 version = (string)subKey.GetValue("Version", "");
                                 if (version != "")
                                     servicePack = subKey.GetValue("SP", "").ToString();
@@ -155,7 +159,8 @@ namespace VDAValidationTool
             string result = string.Empty;
 
             // The 32-bit registry view is read for the v4 Full key.
-            using (RegistryKey ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+            using (RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
             {
                 if (ndpKey != null && ndpKey.GetValue("Release") != null)
                 {
