@@ -31,9 +31,16 @@ namespace VDAValidationTool
             this.RunWorkerAsync();
         }
 
+        /// <summary>
+        /// A scan that stopped on an error says so, with the error, in place of complete.
+        /// </summary>
         private void RP1210AutoScan_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            viewModel.AppendNetworkMsgs("\n\n\nAutoScan Complete\n");
+            if (e.Error != null)
+                viewModel.AppendNetworkMsgs("\n\n\nAutoScan failed - " + e.Error.Message + "\n");
+            else
+                viewModel.AppendNetworkMsgs("\n\n\nAutoScan Complete\n");
+            viewModel.updateLongOp_AutoScan = false;
             viewModel.AutoScanActive = false;
         }
 

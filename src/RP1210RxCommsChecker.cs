@@ -70,6 +70,13 @@ namespace VDAValidationTool
         {
             this.viewModel.TestActive = false;
 
+            // An error that left DoWork, such as a filter command the adapter rejected while
+            // preparing, ends the long operation with its text, as a read error is shown.
+            if (e.Error != null)
+            {
+                RP1210Exception rpex = e.Error as RP1210Exception;
+                this.ReportLongOpEndingStatus((rpex != null) ? rpex.lastErrorString + " (" + rpex.j2534ErrorCode + ")" : e.Error.Message);
+            }
             // A null vendor vehicle status at the end means nothing set it during the run, so the
             // vehicle is shown as not connected.
             if (this.viewModel.VendorVehicleStatus == null)

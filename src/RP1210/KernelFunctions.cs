@@ -26,6 +26,6 @@ namespace VDAValidationTool.RP1210
         public static extern bool FreeLibrary([In] IntPtr hModule);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern int SearchPath([In] IntPtr path, [Out]StringBuilder fileName, StringBuilder ext, [In]int bufLen, [Out]StringBuilder buf, [In]IntPtr filePartPtr);
+        public static extern int SearchPath([In] IntPtr path, [In]StringBuilder fileName, StringBuilder ext, [In]int bufLen, [Out]StringBuilder buf, [In]IntPtr filePartPtr);
     }
 }

@@ -555,14 +555,15 @@ namespace VDAValidationTool.RP1210
                 // The response is copied out before Destroy frees its unmanaged buffer. Reversing
                 // these two steps would read freed memory.
                 resp = rxBytes.getBytes();
-                rxBytes.Destroy();
             }
+            // Init allocated both buffers, an empty one too, so both are released.
+            rxBytes.Destroy();
 
             if(pSendBytes != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(pSendBytes);
-                txBytes.Destroy();
             }
+            txBytes.Destroy();
 
             // Checked only after both buffers are freed, so a failing ioctl does not leave them
             // allocated.

@@ -59,9 +59,10 @@ namespace VDAValidationTool.ViewModels
 
         /// <summary>
         /// Runs on the finalizer thread. Cleanup only calls into the vendor DLL while a client
-        /// connection ID of 0 or more is held.
+        /// connection ID of 0 or more is held; a failed disconnect is dropped here, as an
+        /// exception on the finalizer thread would end the process.
         /// </summary>
-        ~RP1210StatusViewModel() { Cleanup(); }  // destructor
+        ~RP1210StatusViewModel() { try { Cleanup(); } catch (Exception) { } }  // destructor
 
         #region INotifyPropertyChanged base
         public event PropertyChangedEventHandler PropertyChanged;
@@ -178,20 +179,24 @@ namespace VDAValidationTool.ViewModels
         /// Appends to the full log and recomputes the last line for the status bar. For example,
         /// with a log of "a\nConnecting (x)", the last newline is at index 1. The line becomes "
         /// Connecting (x)", because the newline is kept and then turned into a space. With no
-        /// newline, the whole log is used. The timer's dots extend this same line.
+        /// newline, the whole log is used. The timer's dots extend this same line, from a
+        /// thread-pool thread, so each append holds networkMsgsLock.
         /// </summary>
         public void AppendNetworkMsgs(string msgs)
             {
-            _NetworkMsgs += msgs;
-            OnPropertyChanged("NetworkMsgs");
-            int lastNewline = _NetworkMsgs.LastIndexOf("\n");
-            int startIndex = Math.Max(lastNewline, 0);
-            string msg = _NetworkMsgs.Substring(startIndex);
-            msg = msg.Replace('\n', ' ');
-            string pre = "";
-            // The field is written directly, and notification is raised by hand below.
-            _LastNetworkMsgLine = pre + msg;
-            OnPropertyChanged("LastNetworkMsgLine");
+            lock (networkMsgsLock)
+                {
+                _NetworkMsgs += msgs;
+                OnPropertyChanged("NetworkMsgs");
+                int lastNewline = _NetworkMsgs.LastIndexOf("\n");
+                int startIndex = Math.Max(lastNewline, 0);
+                string msg = _NetworkMsgs.Substring(startIndex);
+                msg = msg.Replace('\n', ' ');
+                string pre = "";
+                // The field is written directly, and notification is raised by hand below.
+                _LastNetworkMsgLine = pre + msg;
+                OnPropertyChanged("LastNetworkMsgLine");
+                }
             }
 
         public string CommsTestStatusText { get { return _CommsTestStatusText; } set { SetProperty(ref _CommsTestStatusText, value); } }
@@ -676,7 +681,7 @@ namespace VDAValidationTool.ViewModels
             {
             get
                 {
-                IniFile devInfo = new IniFile(@"C:\Windows\" + RP1210Vendor + ".ini");
+                IniFile devInfo = new RP1210VendorIniFile(RP1210Vendor);
                 // The section name is built from the ID, so device 3 is read from
                 // "DeviceInformation3".
                 return devInfo.Read("DeviceInformation" + RP1210DeviceID, "DeviceName");
@@ -698,7 +703,7 @@ namespace VDAValidationTool.ViewModels
                 // the new value is then rejected.
                 if (_RP1210ClientConnectionID >= 0)
                     RP1210Disconnect();
-                IniFile devInfo = new IniFile(@"C:\Windows\" + RP1210Vendor + ".ini");
+                IniFile devInfo = new RP1210VendorIniFile(RP1210Vendor);
                 Regex delimiter = new Regex(",");
                 // The device list is split on commas without trimming. For example, "1,2" gives
                 // {"1","2"} and matches device 2, but "1, 2" gives " 2", which does not. The
@@ -718,7 +723,7 @@ namespace VDAValidationTool.ViewModels
             {
             get
                 {
-                IniFile devInfo = new IniFile(@"C:\Windows\" + RP1210Vendor + ".ini");
+                IniFile devInfo = new RP1210VendorIniFile(RP1210Vendor);
                 return devInfo.Read("ProtocolInformation" + RP1210ProtocolID, "ProtocolString");
                 }
             // Maps a protocol string back to its ID. Every protocol listed under
@@ -727,7 +732,7 @@ namespace VDAValidationTool.ViewModels
             // RP1210ProtocolID setter, this one does not disconnect.
             set
                 {
-                IniFile devInfo = new IniFile(@"C:\Windows\" + RP1210Vendor + ".ini");
+                IniFile devInfo = new RP1210VendorIniFile(RP1210Vendor);
                 Regex delimiter = new Regex(",");
                 string[] protocols = delimiter.Split(devInfo.Read("VendorInformation", "Protocols"));
                 string device = "DeviceInformation" + RP1210DeviceID;
@@ -987,6 +992,7 @@ namespace VDAValidationTool.ViewModels
         public static SolidColorBrush ElroLioRed = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFA1260C"));
 
         private Timer updateTimer;
+        private readonly object networkMsgsLock = new object();
 
         private ImageSource vendorIniStatus;
         private ImageSource vendorDLLStatus;

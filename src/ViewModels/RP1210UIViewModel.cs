@@ -179,15 +179,15 @@ namespace VDAValidationTool.ViewModels
             {
                 // Split(' ') on "5 - J1939" yields "5", "-", "J1939", so the ID is 5 and
                 // ProtocolEntryString is "J1939". A protocol name containing spaces keeps only its
-                // first word. With fewer than three words, IndexOutOfRangeException is thrown
-                // before the entry is stored.
+                // first word. With fewer than three words, such as the "" of an empty list, the
+                // string is "" and the ID -1.
                 string tempEntry = value.Split(' ')[0];
                 try
                 { 
                     _protocolEntryID = Convert.ToInt32(tempEntry); 
                 }
                 catch (Exception) { _protocolEntryID = -1; }
-                _protocolEntryString = value.Split(' ')[2];
+                _protocolEntryString = (value.Split(' ').Length > 2) ? value.Split(' ')[2] : "";
                 SetProperty(ref _protocolEntry, value, true);
                 InitChannelEntries();
             }
@@ -290,10 +290,10 @@ namespace VDAValidationTool.ViewModels
                     if (!tempBaudRate.ToLower().Contains("all"))
                     {
                         baudRates.Add(tempBaudRate);
-                    }
-                    if (firstEntry == "")
-                    {
-                        firstEntry = tempBaudRate;
+                        if (firstEntry == "")
+                        {
+                            firstEntry = tempBaudRate;
+                        }
                     }
                 }
                 BaudEntries = new CollectionView(baudRates);
@@ -420,13 +420,13 @@ namespace VDAValidationTool.ViewModels
                 if (rp1210File.NeedsToBeFixed)
                 {
                     // The owner form is TopMost, so the question appears above other windows.
-                    if (System.Windows.Forms.MessageBox.Show(new Form
+                    using (Form owner = new Form { TopMost = true })
                     {
-                        TopMost = true
-                    }, "Errors were found in the RP1210.ini file that must be fixed. Would you like VVT to fix them now?", "Errors Detected",
-                        MessageBoxButtons.YesNo) == DialogResult.Yes)
-                    {
-                        rp1210File.SaveVendorList();
+                        if (System.Windows.Forms.MessageBox.Show(owner, "Errors were found in the RP1210.ini file that must be fixed. Would you like VVT to fix them now?", "Errors Detected",
+                            MessageBoxButtons.YesNo) == DialogResult.Yes)
+                        {
+                            rp1210File.SaveVendorList();
+                        }
                     }
                 }
 
