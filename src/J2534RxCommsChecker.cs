@@ -60,6 +60,11 @@ namespace VDAValidationTool
         {
             viewModel.TestActive = false;
 
+            // An error that left DoWork, such as a filter the device refused while preparing, ends
+            // the long operation with its text.
+            if (e.Error != null)
+                ReportLongOpEndingStatus(e.Error.Message);
+
             // No vendor status means no message ever marked the vehicle connected, so the state is
             // shown as disconnected.
             if (viewModel.VendorVehicleStatus == null)
@@ -353,6 +358,7 @@ namespace VDAValidationTool
                 // If the device is no longer available, say so, else just bail from the check
                 if (ex.j2534ErrorCode == J2534.J2534Err.ERR_DEVICE_NOT_CONNECTED)
                     throw ex;
+                readMsgCount = 0;
             }
             if (readMsgCount > 0)
             {
@@ -479,8 +485,8 @@ namespace VDAValidationTool
                     return false;
             }
 
-            // Converts the whole Data buffer, so the logged text can be longer than DataSize.
-            string txMsg = "TX: " + BitConverter.ToString(MsgSend.Data);
+            // Converts only the DataSize bytes that are sent.
+            string txMsg = "TX: " + BitConverter.ToString(MsgSend.Data, 0, (int)MsgSend.DataSize);
 
             ReportProgress(updateStatus, txMsg);
             // Device-to-vehicle is marked successful before the write; a failed write overrides it

@@ -30,6 +30,7 @@ namespace VDAValidationTool.ViewModels
         public bool updateLongOp_AutoScan;
         public bool updateLongOp;
         System.Threading.Timer updateTimer;
+        readonly object networkMsgsLock = new object();
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -106,11 +107,16 @@ namespace VDAValidationTool.ViewModels
         }
 
         /// <summary>
-        /// Finalizer; closes any open client connection through Cleanup.
+        /// Finalizer; closes any open client connection through Cleanup. A failure is dropped
+        /// here, as an exception on the finalizer thread would end the process.
         /// </summary>
         ~J2534StatusViewModel()
         {
-            Cleanup();
+            try
+            {
+                Cleanup();
+            }
+            catch (Exception) { }
         }
 
 
@@ -488,23 +494,26 @@ namespace VDAValidationTool.ViewModels
 
         /// <summary>
         /// Writes the fields directly and raises both notifications every time, even when nothing
-        /// changes. Timer_Tick also calls this from a thread-pool thread.
+        /// changes. Timer_Tick also calls this from a thread-pool thread, so each append holds
+        /// networkMsgsLock.
         /// </summary>
         public void AppendNetworkMsgs(string msgs)
         {
-            _NetworkMsgs += msgs;
-            OnPropertyChanged("NetworkMsgs");
+            lock (networkMsgsLock)
+            {
+                _NetworkMsgs += msgs;
+                OnPropertyChanged("NetworkMsgs");
 
-            // The last line runs from the last '\n' (kept, then turned into a space) to the end.
-            // For "a\nConnecting (X)..." this gives " Connecting (X)...". With no '\n',
-            // LastIndexOf is -1, so Max makes it start at 0 and use the whole log.
-            var s = _NetworkMsgs.Substring(Math.Max(_NetworkMsgs.LastIndexOf("\n"), 0)).Replace('\n', ' ');
-            var time = "";
+                // The last line runs from the last '\n' (kept, then turned into a space) to the end.
+                // For "a\nConnecting (X)..." this gives " Connecting (X)...". With no '\n',
+                // LastIndexOf is -1, so Max makes it start at 0 and use the whole log.
+                var s = _NetworkMsgs.Substring(Math.Max(_NetworkMsgs.LastIndexOf("\n"), 0)).Replace('\n', ' ');
+                var time = "";
 
-            _LastNetworkMsgLine = time + s;
+                _LastNetworkMsgLine = time + s;
 
-            OnPropertyChanged("LastNetworkMsgLine");
-
+                OnPropertyChanged("LastNetworkMsgLine");
+            }
         }
 
         public string CommsTestStatusText
@@ -852,7 +861,8 @@ namespace VDAValidationTool.ViewModels
                     }
                     else
                     {
-                        DllAccessState(true);
+                        VendorInfo = "";
+                        VendorIniFileState(true);
                     }
                 }
                 catch (Exception)
@@ -1099,7 +1109,8 @@ namespace VDAValidationTool.ViewModels
 
         /// <summary>
         /// Locks the settings and starts the dots before connecting. J2534ConnectFailed clears
-        /// both. On success, only the dots stop in J2534ConnectDone.
+        /// both, also when the connect itself throws. On success, only the dots stop in
+        /// J2534ConnectDone.
         /// </summary>
         public void ConnectAndCheckForComms(bool useBaud = false, bool addDeviceDetailsToLog = true)
         {
@@ -1107,7 +1118,14 @@ namespace VDAValidationTool.ViewModels
 
             updateLongOp = true;
 
-            RP1210Connect(true, useBaud, addDeviceDetailsToLog);
+            try
+            {
+                RP1210Connect(true, useBaud, addDeviceDetailsToLog);
+            }
+            catch (Exception ex)
+            {
+                J2534ConnectFailed("J2534 Connection Error: " + ex.Message);
+            }
         }
 
         /// <summary>

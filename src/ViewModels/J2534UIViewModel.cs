@@ -142,15 +142,15 @@ namespace VDAValidationTool.ViewModels
             get { return _protocolEntry; }
             set
             {
-                // The value needs at least three space-separated words. "5 - J1939" gives ID 5 and
-                // ProtocolEntryString "J1939".
+                // "5 - J1939" gives ID 5 and ProtocolEntryString "J1939". With fewer than three
+                // space-separated words, such as the "" of an empty list, the string is "".
                 string tempEntry = value.Split(' ')[0];
                 try
                 {
                     _protocolEntryID = Convert.ToInt32(tempEntry); 
                 }
                 catch (Exception) { _protocolEntryID = -1; }
-                _protocolEntryString = value.Split(' ')[2];
+                _protocolEntryString = (value.Split(' ').Length > 2) ? value.Split(' ')[2] : "";
                 SetProperty(ref _protocolEntry, value, true);
                 InitChannelEntries();
             }
