@@ -75,7 +75,7 @@ namespace VDAValidationTool
             if (e.Error != null)
             {
                 RP1210Exception rpex = e.Error as RP1210Exception;
-                this.ReportLongOpEndingStatus((rpex != null) ? rpex.lastErrorString + " (" + rpex.j2534ErrorCode + ")" : e.Error.Message);
+                this.ReportLongOpEndingStatus((rpex != null) ? rpex.lastErrorString + " (" + rpex.rp1210ErrorCode + ")" : e.Error.Message);
             }
             // A null vendor vehicle status at the end means nothing set it during the run, so the
             // vehicle is shown as not connected.
@@ -210,7 +210,7 @@ namespace VDAValidationTool
             {
                 // The message names ISO9141 only on the key-word path; this path reports only the
                 // error code.
-                String resultMsg = "Five baud init failed for (" + rpex.j2534ErrorCode + ")";
+                String resultMsg = "Five baud init failed for (" + rpex.rp1210ErrorCode + ")";
                 ReportProgress(updateStopLongOp, resultMsg);
                 return false;
             }
@@ -249,7 +249,7 @@ namespace VDAValidationTool
             }
             catch (RP1210Exception rpex)
             {
-                String resultMsg = "Fast init failed for (" + rpex.j2534ErrorCode + ")";
+                String resultMsg = "Fast init failed for (" + rpex.rp1210ErrorCode + ")";
                 ReportProgress(updateStopLongOp, resultMsg);
                 return false;
             }
@@ -316,10 +316,10 @@ namespace VDAValidationTool
             }
             catch (RP1210Exception rpex)
             {
-                this.ReportProgress(updateStatus, "\nRP1210_ReadMessage error - " + rpex.lastErrorString + " (" + rpex.j2534ErrorCode + ")");
+                this.ReportProgress(updateStatus, "\nRP1210_ReadMessage error - " + rpex.lastErrorString + " (" + rpex.rp1210ErrorCode + ")");
                 // Only a non-responding adapter stops the test; other read errors are reported and
                 // treated as no message.
-                if (rpex.j2534ErrorCode == RP1210Err.ERR_HARDWARE_NOT_RESPONDING)
+                if (rpex.rp1210ErrorCode == RP1210Err.ERR_HARDWARE_NOT_RESPONDING)
                 {
                     throw rpex;
                 }
@@ -510,7 +510,7 @@ namespace VDAValidationTool
             }
             catch (RP1210Exception rpex)
             {
-                String msg = "\nRP1210_SendMessage err - " + rpex.lastErrorString + "(" + rpex.j2534ErrorCode + ")";
+                String msg = "\nRP1210_SendMessage err - " + rpex.lastErrorString + "(" + rpex.rp1210ErrorCode + ")";
                 this.ReportProgress(updateStatus, msg);
                 this.ReportProgress(updateDeviceToVehicleFail, pidMsgAsString + "\n" + msg);
                 return false;
@@ -638,7 +638,7 @@ namespace VDAValidationTool
                 {
                     // Adapter errors end the test with the error code as the final status;
                     // RunWorkerCompleted still runs.
-                    ReportProgress(updateStopLongOp, rpex.j2534ErrorCode);
+                    ReportProgress(updateStopLongOp, rpex.rp1210ErrorCode);
                 }
             }
         }

@@ -5,13 +5,13 @@ using System.Text;
 namespace VDAValidationTool.RP1210
 {
     /// <summary>
-    /// Carries an RP1210Err code in j2534ErrorCode and, when one was supplied, the driver's message
+    /// Carries an RP1210Err code in rp1210ErrorCode and, when one was supplied, the driver's message
     /// in lastErrorString.
     /// </summary>
     class RP1210Exception : Exception
     {
         public string lastErrorString = "";
-        public RP1210Err j2534ErrorCode;
+        public RP1210Err rp1210ErrorCode;
 
         public RP1210Exception()
         {
@@ -19,23 +19,23 @@ namespace VDAValidationTool.RP1210
 
         public RP1210Exception(RP1210Err code)
         {
-            j2534ErrorCode = code;
+            rp1210ErrorCode = code;
         }
 
         public RP1210Exception(RP1210Err code, StringBuilder lastError)
         {
-            j2534ErrorCode = code;
+            rp1210ErrorCode = code;
             lastErrorString = lastError.ToString();
         }
 
         public RP1210Exception(string message, RP1210Err code) : base(message)
         {
-            j2534ErrorCode = code;
+            rp1210ErrorCode = code;
         }
 
         public RP1210Exception(string message, Exception inner, RP1210Err code) : base(message, inner)
         {
-            j2534ErrorCode = code;
+            rp1210ErrorCode = code;
         }
 
         public override string ToString()
@@ -49,7 +49,7 @@ namespace VDAValidationTool.RP1210
         /// </summary>
         public string SimpleDescription()
         {
-            return TargetSite.Name + " " + j2534ErrorCode.ToString();
+            return TargetSite.Name + " " + rp1210ErrorCode.ToString();
         }
     }
 

@@ -68,7 +68,7 @@ namespace VDAValidationTool.Test_Control
             }
             catch (RP1210Exception rp1210ex)
             {
-                m_error = "RP1210 Connection Error: " + rp1210ex.j2534ErrorCode + " : " + rp1210ex.lastErrorString;
+                m_error = "RP1210 Connection Error: " + rp1210ex.rp1210ErrorCode + " : " + rp1210ex.lastErrorString;
             }
             catch (Exception ex)
             {

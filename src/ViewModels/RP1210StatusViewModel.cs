@@ -886,7 +886,7 @@ namespace VDAValidationTool.ViewModels
                 }
             catch (RP1210Exception e)
                 {
-                return "RP1210GetErrorMsg: " + e.j2534ErrorCode;
+                return "RP1210GetErrorMsg: " + e.rp1210ErrorCode;
                 }
             catch (Exception e)
                 {
