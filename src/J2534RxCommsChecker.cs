@@ -251,7 +251,7 @@ namespace VDAValidationTool
 
                 // The keyword buffer is filled by the call; a zero first byte is treated as no
                 // response.
-                api.RP1210_Ioctl_FIVE_BAUD_INIT(clientID, u8_Addr, ref keyword);
+                api.J2534_Ioctl_FIVE_BAUD_INIT(clientID, u8_Addr, ref keyword);
                 if (keyword[0] == 0)
                 {
                     String msg = "Five baud init failed for ISO9141";

@@ -183,7 +183,7 @@ namespace J2534
         /// Five-baud init: msg holds the target address, and resp receives the key bytes, as far
         /// as it has room; the rest of resp is left as it was.
         /// </summary>
-        public void RP1210_Ioctl_FIVE_BAUD_INIT(UInt32 channelId, byte[] msg, ref byte[] resp)
+        public void J2534_Ioctl_FIVE_BAUD_INIT(UInt32 channelId, byte[] msg, ref byte[] resp)
         {
             RP1210Api.SBYTE_ARRAY input = new RP1210Api.SBYTE_ARRAY();
             RP1210Api.SBYTE_ARRAY output = new RP1210Api.SBYTE_ARRAY();

@@ -1080,7 +1080,7 @@ namespace VDAValidationTool.ViewModels
         }
 
         /// <summary>
-        /// Throws while unset or empty. RP1210Connect reads this only in advanced or auto-scan
+        /// Throws while unset or empty. J2534Connect reads this only in advanced or auto-scan
         /// mode.
         /// </summary>
         public string J2534Channel
@@ -1120,7 +1120,7 @@ namespace VDAValidationTool.ViewModels
 
             try
             {
-                RP1210Connect(true, useBaud, addDeviceDetailsToLog);
+                J2534Connect(true, useBaud, addDeviceDetailsToLog);
             }
             catch (Exception ex)
             {
@@ -1133,7 +1133,7 @@ namespace VDAValidationTool.ViewModels
         /// worker exists, any old connection is closed, and only then is the worker started. The
         /// worker reports back through J2534ConnectDone or J2534ConnectFailed.
         /// </summary>
-        public void RP1210Connect(bool checkForComms = false, bool useBaud = false, bool addDeviceDetailsToLog = true)
+        public void J2534Connect(bool checkForComms = false, bool useBaud = false, bool addDeviceDetailsToLog = true)
         {
             InitAllStatus();
 
@@ -1396,7 +1396,7 @@ namespace VDAValidationTool.ViewModels
 
         #endregion
 
-        #region IRP1210RxConnectDone
+        #region IJ2534ConnectDone
         /// <summary>
         /// Each version buffer holds 100 characters. Any exception returns false with nothing
         /// logged. DeviceDetails and VDAToPCDetails change only on success.
