@@ -101,7 +101,7 @@ namespace VDAValidationTool
                     ReportLongOpEndingStatus(e.UserState.ToString());
 
                     viewModel.VehicleConnectState(true);
-                    viewModel.VehicleToDeviceStateState(true);
+                    viewModel.VehicleToDeviceState(true);
                     break;
 
                 case updateStatus:
@@ -118,22 +118,22 @@ namespace VDAValidationTool
                     break;
 
                 case updateDeviceToVehicleSuccess:
-                    viewModel.DeviceToVehicleStateState(true);
+                    viewModel.DeviceToVehicleState(true);
                     viewModel.VDAToVehicleDetails = e.UserState.ToString();
                     break;
 
                 case updateDeviceToVehicleFail:
-                    viewModel.DeviceToVehicleStateState(false);
+                    viewModel.DeviceToVehicleState(false);
                     viewModel.VDAToVehicleDetails = e.UserState.ToString();
                     break;
 
                 case updateVehicleToDeviceSuccess:
-                    viewModel.VehicleToDeviceStateState(true);
+                    viewModel.VehicleToDeviceState(true);
                     viewModel.VehicleToVDADetails = e.UserState.ToString();
                     break;
 
                 case updateVehicleToDeviceFail:
-                    viewModel.VehicleToDeviceStateState(false);
+                    viewModel.VehicleToDeviceState(false);
                     viewModel.VehicleToVDADetails = e.UserState.ToString();
                     break;
             }

@@ -120,7 +120,7 @@ namespace VDAValidationTool
                     // connection and the vehicle-to-device direction as working.
                     this.ReportLongOpEndingStatus(e.UserState.ToString());
                     this.viewModel.VehicleConnectState(true);
-                    this.viewModel.VehicleToDeviceStateState(true);
+                    this.viewModel.VehicleToDeviceState(true);
                     break;
 
                 case updateStatus:
@@ -138,21 +138,21 @@ namespace VDAValidationTool
                     this.ReportLongOpEndingStatus(e.UserState.ToString());
                     break;
                 case updateDeviceToVehicleSuccess:
-                    this.viewModel.DeviceToVehicleStateState(true);
+                    this.viewModel.DeviceToVehicleState(true);
                     this.viewModel.VDAToVehicleDetails = e.UserState.ToString();
 
                     break;
                 case updateDeviceToVehicleFail:
-                    this.viewModel.DeviceToVehicleStateState(false);
+                    this.viewModel.DeviceToVehicleState(false);
                     this.viewModel.VDAToVehicleDetails = e.UserState.ToString();
                     break;
                 case updateVehicleToDeviceSuccess:
-                    this.viewModel.VehicleToDeviceStateState(true);
+                    this.viewModel.VehicleToDeviceState(true);
                     this.viewModel.VehicleToVDADetails = e.UserState.ToString();
                     break;
 
                 case updateVehicleToDeviceFail:
-                    this.viewModel.VehicleToDeviceStateState(false);
+                    this.viewModel.VehicleToDeviceState(false);
                     this.viewModel.VehicleToVDADetails = e.UserState.ToString();
                     break;
             }

@@ -26,7 +26,7 @@ namespace VDAValidationTool.ViewModels
 
         J2534ConnectWorker connectWorker = null;
         bool checkForCommsUponConnect = false;
-        bool addDevicetailsToLogUponConnect = false;
+        bool addDeviceDetailsToLogUponConnect = false;
         public bool updateLongOp_AutoScan;
         public bool updateLongOp;
         System.Threading.Timer updateTimer;
@@ -786,7 +786,7 @@ namespace VDAValidationTool.ViewModels
         /// Arrow images: "top" is for the outgoing links (PC to device, device to vehicle) and
         /// "bottom" for the return links.
         /// </summary>
-        public void PCToDeviceStateState(bool pass)
+        public void PCToDeviceState(bool pass)
         {
             string imageFileName = (pass ? "VVT_arrows_green-top.png" : "VVT_arrows_red-top.png");
             PCToDeviceStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + imageFileName));
@@ -794,7 +794,7 @@ namespace VDAValidationTool.ViewModels
             PCToDeviceDetailsColor = (pass ? ElroLioGreen : ElroLioRed);
         }
 
-        public void DeviceToPCStateState(bool pass)
+        public void DeviceToPCState(bool pass)
         {
             string imageFileName = (pass ? "VVT_arrows_green-bottom.png" : "VVT_arrows_red-bottom.png");
             DeviceToPCStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + imageFileName));
@@ -802,7 +802,7 @@ namespace VDAValidationTool.ViewModels
             DeviceToPCDetailsColor = (pass ? ElroLioGreen : ElroLioRed);
         }
 
-        public void DeviceToVehicleStateState(bool pass)
+        public void DeviceToVehicleState(bool pass)
         {
             string imageFileName = (pass ? "VVT_arrows_green-top.png" : "VVT_arrows_red-top.png");
             DeviceToVehicleStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + imageFileName));
@@ -810,7 +810,7 @@ namespace VDAValidationTool.ViewModels
             DeviceToVehicleDetailsColor = (pass ? ElroLioGreen : ElroLioRed);
         }
 
-        public void VehicleToDeviceStateState(bool pass)
+        public void VehicleToDeviceState(bool pass)
         {
             string imageFileName = (pass ? "VVT_arrows_green-bottom.png" : "VVT_arrows_red-bottom.png");
             VehicleToDeviceStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + imageFileName));
@@ -1144,7 +1144,7 @@ namespace VDAValidationTool.ViewModels
 
             checkForCommsUponConnect = checkForComms;
 
-            addDevicetailsToLogUponConnect = addDeviceDetailsToLog;
+            addDeviceDetailsToLogUponConnect = addDeviceDetailsToLog;
 
             string safeDetails = "";
 
@@ -1416,7 +1416,7 @@ namespace VDAValidationTool.ViewModels
                 string details = "Device Name: " + J2534DeviceName + "\nAPI = " + apiVersion + "\nDLL = " + dllVersion + "\nFW = " + firmwareVersion;
                 DeviceDetails = details;
 
-                if (addDevicetailsToLogUponConnect)
+                if (addDeviceDetailsToLogUponConnect)
                     AppendNetworkMsgs(details + "\n\n");
 
                 VDAToPCDetails = details;
@@ -1443,8 +1443,8 @@ namespace VDAValidationTool.ViewModels
             if (ReadDeviceVersion()) // be sure device is connected an good. 
             {
                 DeviceConnectState(true);
-                PCToDeviceStateState(true);
-                DeviceToPCStateState(true);
+                PCToDeviceState(true);
+                DeviceToPCState(true);
                 InitVehicleConnectStatus();
             }
 
@@ -1472,7 +1472,7 @@ namespace VDAValidationTool.ViewModels
 
             DeviceConnectState(false);
 
-            PCToDeviceStateState(false);
+            PCToDeviceState(false);
 
             InitDeviceToPCState();
 

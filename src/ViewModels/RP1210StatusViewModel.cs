@@ -27,7 +27,7 @@ namespace VDAValidationTool.ViewModels
         private RP1210AutoScan autoScan;
         private RP1210ConnectWorker connectWorker;
         private bool checkForCommsUponConnect;
-        private bool addDevicetailsToLogUponConnect;
+        private bool addDeviceDetailsToLogUponConnect;
         public bool updateLongOp_AutoScan;
         public bool updateLongOp;
 
@@ -440,26 +440,26 @@ namespace VDAValidationTool.ViewModels
         /// "-bottom" arrows for the return links. The pass result is later read back by comparing
         /// the brush with ElroLioGreen.
         /// </summary>
-        public void PCToDeviceStateState(bool pass)
+        public void PCToDeviceState(bool pass)
             {
             string passfail = pass == true ? "VVT_arrows_green-top.png" : "VVT_arrows_red-top.png";
             PCToDeviceStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + passfail));
             PCToDeviceDetailsColor = pass == true ? ElroLioGreen : ElroLioRed;
             }
-        public void DeviceToPCStateState(bool pass)
+        public void DeviceToPCState(bool pass)
             {
             string passfail = pass == true ? "VVT_arrows_green-bottom.png" : "VVT_arrows_red-bottom.png";
             DeviceToPCStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + passfail));
             DeviceToPCDetailsColor = pass == true ? ElroLioGreen : ElroLioRed;
             }
-        public void DeviceToVehicleStateState(bool pass)
+        public void DeviceToVehicleState(bool pass)
             {
             string passfail = pass == true ? "VVT_arrows_green-top.png" : "VVT_arrows_red-top.png";
             DeviceToVehicleStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + passfail));
             DeviceToVehicleDetailsColor = pass == true ? ElroLioGreen : ElroLioRed;
             }
 
-        public void VehicleToDeviceStateState(bool pass)
+        public void VehicleToDeviceState(bool pass)
             {
             string passfail = pass == true ? "VVT_arrows_green-bottom.png" : "VVT_arrows_red-bottom.png";
             VehicleToDeviceStatusImage = new BitmapImage(new Uri("pack://application:,,,/Images/" + passfail));
@@ -809,7 +809,7 @@ namespace VDAValidationTool.ViewModels
                 InitAllStatus();
                 ShowSummaryButton = Visibility.Hidden;
                 checkForCommsUponConnect = checkForComms;
-                addDevicetailsToLogUponConnect = addDeviceDetailsToLog;
+                addDeviceDetailsToLogUponConnect = addDeviceDetailsToLog;
                 if (RP1210ClientConnectionID >= 0)
                     RP1210Disconnect();
                 RP1210Api rp = new RP1210Api(RP1210Vendor + ".dll");
@@ -1120,7 +1120,7 @@ namespace VDAValidationTool.ViewModels
                 rp.RP1210_ReadDetailedVersion(RP1210ClientConnectionID, apiVersion, dllVersion, fwVersion);
                 string devDetail = "Device Name: " + RP1210DeviceName + "\nAPI = " + apiVersion + "\nDLL = " + dllVersion + "\nFW = " + fwVersion;
                 DeviceDetails = devDetail;
-                if (addDevicetailsToLogUponConnect)
+                if (addDeviceDetailsToLogUponConnect)
                     AppendNetworkMsgs(devDetail + "\n\n");
                 VDAToPCDetails = devDetail;
                 return true;
@@ -1142,8 +1142,8 @@ namespace VDAValidationTool.ViewModels
             if (ReadDeviceVersion())
                 {
                 DeviceConnectState(true);         
-                PCToDeviceStateState(true);
-                DeviceToPCStateState(true);
+                PCToDeviceState(true);
+                DeviceToPCState(true);
                 // A fresh connection invalidates any earlier vehicle result.
                 InitVehicleConnectStatus();
                 }
@@ -1165,7 +1165,7 @@ namespace VDAValidationTool.ViewModels
             TestActive = false;
             updateLongOp = false;
             DeviceConnectState(false);
-            PCToDeviceStateState(false);
+            PCToDeviceState(false);
             InitDeviceToPCState();
             InitVehicleConnectStatus();
             string networkMsg = error + "\n";
