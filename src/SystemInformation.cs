@@ -51,10 +51,10 @@ namespace VDAValidationTool
             string value = "";
             ManagementObjectSearcher Search = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory");
             ulong ram = 0;
-            foreach (ManagementObject WniPART in Search.Get())
+            foreach (ManagementObject memoryModule in Search.Get())
             {
                 // Capacity is in bytes per memory module; the loop adds all modules together.
-                ram += Convert.ToUInt64(WniPART.Properties["Capacity"].Value);
+                ram += Convert.ToUInt64(memoryModule.Properties["Capacity"].Value);
             }
             // Bytes to gigabytes in binary units: 8589934592 bytes gives "8.00 GB".
             value += ((ram / 1024.0) / 1024 / 1024).ToString("0.00") + " GB";
@@ -65,10 +65,9 @@ namespace VDAValidationTool
         /// Get installed .Net version from registry
         /// </summary>
         /// <returns>String using installed .NET versions</returns>
-        public static string GetDotNetINfo()
+        public static string GetDotNetInfo()
         {
-            string DotNet_version = SystemInformation.GetDotNetVersionFromRegistry();
-            return DotNet_version;
+            return SystemInformation.GetDotNetVersionFromRegistry();
         }
 
         /// <summary>

@@ -898,7 +898,7 @@ namespace VDAValidationTool.ViewModels
                 SetProperty(ref _FullSystemInfo, SystemInformation.GetSystemInfo_OS()
                     + "\n" + SystemInformation.GetSystemInfo_Processor()
                     + "\n" + SystemInformation.GetSystemInfo_Memory()
-                    + "\n\n.NET" + SystemInformation.GetDotNetINfo()
+                    + "\n\n.NET" + SystemInformation.GetDotNetInfo()
                     + "\n\n" + SystemInformation.GetJavaInfo());
             }
         }

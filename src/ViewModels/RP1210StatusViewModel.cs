@@ -622,7 +622,7 @@ namespace VDAValidationTool.ViewModels
             get { return _FullSystemInfo; }
             set { SetProperty(ref _FullSystemInfo, 
                 SystemInformation.GetSystemInfo_OS() + "\n" + SystemInformation.GetSystemInfo_Processor() + "\n" + SystemInformation.GetSystemInfo_Memory() 
-                + "\n\n" + ".NET" + SystemInformation.GetDotNetINfo() 
+                + "\n\n" + ".NET" + SystemInformation.GetDotNetInfo() 
                 + "\n\n" + SystemInformation.GetJavaInfo()); }
             }
         public int VendorDebugLevel { get { return _VendorDebugLevel; } set { SetProperty(ref _VendorDebugLevel, value); VendorSettingsDirty = true; } }
