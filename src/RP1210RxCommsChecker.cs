@@ -47,7 +47,7 @@ namespace VDAValidationTool
             this.viewModel = vm;
             // Auto-scan mode forces single-message mode, so each read pass stops after the first
             // received message.
-            this.oneMsgOnly = (vm.AutoScanMode || oneRxMsgOnly) ? true : false;
+            this.oneMsgOnly = vm.AutoScanMode || oneRxMsgOnly;
             this.WorkerReportsProgress = true;
             this.WorkerSupportsCancellation = true;
             this.DoWork += new DoWorkEventHandler(RP1210RxListener_DoWork);
@@ -312,7 +312,7 @@ namespace VDAValidationTool
             {
                 // A zero timeout argument is passed; an empty read returns length 0 and yields an
                 // empty string.
-                msgReadLen = api.RP1210_ReadMessage(clientID, msgReadBuffer, (short)msgReadBuffer.Length, (short)0);
+                msgReadLen = api.RP1210_ReadMessage(clientID, msgReadBuffer, (short)msgReadBuffer.Length, 0);
             }
             catch (RP1210Exception rpex)
             {

@@ -508,9 +508,8 @@ namespace VDAValidationTool.ViewModels
                 // For "a\nConnecting (X)..." this gives " Connecting (X)...". With no '\n',
                 // LastIndexOf is -1, so Max makes it start at 0 and use the whole log.
                 var s = _NetworkMsgs.Substring(Math.Max(_NetworkMsgs.LastIndexOf("\n"), 0)).Replace('\n', ' ');
-                var time = "";
 
-                _LastNetworkMsgLine = time + s;
+                _LastNetworkMsgLine = s;
 
                 OnPropertyChanged("LastNetworkMsgLine");
             }

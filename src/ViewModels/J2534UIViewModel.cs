@@ -270,11 +270,10 @@ namespace VDAValidationTool.ViewModels
             IList<string> devices = new List<string>();
             foreach (J2534Dll device in J2534InstalledDlls.DllList)
             {
-                string tempValue = device.LongName;
                 devices.Add(device.LongName);
                 if (firstEntry == "")
                 {
-                    firstEntry = tempValue;
+                    firstEntry = device.LongName;
                 }
             }
             DeviceEntries = new CollectionView(devices);

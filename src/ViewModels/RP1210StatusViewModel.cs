@@ -192,9 +192,8 @@ namespace VDAValidationTool.ViewModels
                 int startIndex = Math.Max(lastNewline, 0);
                 string msg = _NetworkMsgs.Substring(startIndex);
                 msg = msg.Replace('\n', ' ');
-                string pre = "";
                 // The field is written directly, and notification is raised by hand below.
-                _LastNetworkMsgLine = pre + msg;
+                _LastNetworkMsgLine = msg;
                 OnPropertyChanged("LastNetworkMsgLine");
                 }
             }

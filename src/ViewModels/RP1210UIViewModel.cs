@@ -285,14 +285,13 @@ namespace VDAValidationTool.ViewModels
                 IList<string> baudRates = new List<string>();
                 foreach (string baudRate in vendorInfo.BaudList(ProtocolEntryID))
                 {
-                    string tempBaudRate = baudRate;
                     // Entries containing "all", in any case, are left out of the list.
-                    if (!tempBaudRate.ToLower().Contains("all"))
+                    if (!baudRate.ToLower().Contains("all"))
                     {
-                        baudRates.Add(tempBaudRate);
+                        baudRates.Add(baudRate);
                         if (firstEntry == "")
                         {
-                            firstEntry = tempBaudRate;
+                            firstEntry = baudRate;
                         }
                     }
                 }
@@ -433,11 +432,10 @@ namespace VDAValidationTool.ViewModels
                 IList<string> vendors = new List<string>();
                 foreach (string vendorID in rp1210File.VendorList)
                 {
-                    string tempValue = vendorID;
-                    RP1210VendorIniFile vendorInfo = new RP1210VendorIniFile(tempValue);
+                    RP1210VendorIniFile vendorInfo = new RP1210VendorIniFile(vendorID);
                     // Shown as "ID - name" with the name trimmed. The VendorEntry setter splits
                     // the ID back off at the first space.
-                    tempValue = tempValue + " - " + vendorInfo.VendorName.Trim();
+                    string tempValue = vendorID + " - " + vendorInfo.VendorName.Trim();
                     vendors.Add(tempValue);
                     if (firstEntry == "")
                     {
