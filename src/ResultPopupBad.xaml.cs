@@ -23,22 +23,4 @@ namespace VDAValidationTool
         #endregion
     }
     #endregion
-
-    #region PGGControl
-    public partial class ResultPopupGoodControl
-    {
-        public ResultPopupGoodControl()
-        {
-            InitializeComponent();
-        }
-
-        #region Private Functionality
-
-        private void Button_Click(object sender, RoutedEventArgs e)
-        {
-            Close();
-        }
-        #endregion
-    }
-    #endregion
 }
